@@ -41,7 +41,7 @@ namespace CALNOREN.Tests
             var player = StartOnNewScene(out var rig);
             Input.Held.Clear();
             foreach (var key in keys.Split('+'))
-                Input.Held.Add((KeyCode)Enum.Parse(typeof(KeyCode), key));
+                Input.Held.Add(Enum.Parse<KeyCode>(key));
 
             FloatingHeadPlugin.Update(player.GetComponent<MonoBehaviour>());
 
