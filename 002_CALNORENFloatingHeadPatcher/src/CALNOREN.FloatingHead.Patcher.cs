@@ -39,7 +39,7 @@ namespace CALNOREN.FloatingHead.Patcher
                 // missing, the method returns before any key code is replaced.
                 if (!File.Exists(dllPath))
                     return;
-                TypeDefinition cameraPositionType = AssemblyDefinition.ReadAssembly(dllPath).MainModule.Types.First(
+                TypeDefinition cameraPositionType = AssemblyDefinition.ReadAssembly(dllPath, new ReaderParameters { InMemory = true }).MainModule.Types.First(
                     t => t.Name == "FloatingHeadPlugin");
                 if (cameraPositionType == null)
                     return;
@@ -59,7 +59,7 @@ namespace CALNOREN.FloatingHead.Patcher
                 if (!File.Exists(dllPath))
                     return;
                 // The add-on is read again so that Start is resolved the same way Update was.
-                cameraPositionType = AssemblyDefinition.ReadAssembly(dllPath).MainModule.Types.First(
+                cameraPositionType = AssemblyDefinition.ReadAssembly(dllPath, new ReaderParameters { InMemory = true }).MainModule.Types.First(
                     t => t.Name == "FloatingHeadPlugin");
                 if (cameraPositionType == null)
                     return;
