@@ -24,12 +24,12 @@ namespace CALNOREN.FloatingHead.Patcher
         {
             // StartCameraPositionControl is tried first and StageManager is only used when it is
             // absent; when neither exists, nothing is patched, not even the key codes.
-            var prologueBuilder = assembly.MainModule.GetType("StartCameraPositionControl");
-            if (prologueBuilder == null)
-                prologueBuilder = assembly.MainModule.GetType("StageManager");
-            if (prologueBuilder != null)
+            var targetType = assembly.MainModule.GetType("StartCameraPositionControl");
+            if (targetType == null)
+                targetType = assembly.MainModule.GetType("StageManager");
+            if (targetType != null)
             {
-                var mtd = prologueBuilder.Methods.First(meth => meth.Name == "Update");
+                var mtd = targetType.Methods.First(meth => meth.Name == "Update");
                 var anchor = mtd.Body.Instructions.First();
                 var ilp = mtd.Body.GetILProcessor();
 
@@ -39,18 +39,18 @@ namespace CALNOREN.FloatingHead.Patcher
                 // missing, the method returns before any key code is replaced.
                 if (!File.Exists(dllPath))
                     return;
-                TypeDefinition cameraPositionType = AssemblyDefinition.ReadAssembly(dllPath, new ReaderParameters { InMemory = true }).MainModule.Types.First(
+                TypeDefinition pluginType = AssemblyDefinition.ReadAssembly(dllPath, new ReaderParameters { InMemory = true }).MainModule.Types.First(
                     t => t.Name == "FloatingHeadPlugin");
-                if (cameraPositionType == null)
+                if (pluginType == null)
                     return;
                 var call = ilp.Create(OpCodes.Call, mtd.Module.ImportReference(
-                        cameraPositionType.Methods.First(meth=>meth.Name=="Update")));
+                        pluginType.Methods.First(meth=>meth.Name=="Update")));
                 // ldarg.0 pushes the game object's 'this', so the add-on's Update must be static
                 // and take one argument of a compatible type. Both are placed before the first
                 // instruction, so the add-on runs ahead of the original body.
                 ilp.InsertBefore(anchor, ilp.Create(OpCodes.Ldarg_0));
                 ilp.InsertBefore(anchor, call);
-                mtd = prologueBuilder.Methods.First(meth => meth.Name == "Start");
+                mtd = targetType.Methods.First(meth => meth.Name == "Start");
                 anchor = mtd.Body.Instructions.First();
                 ilp = mtd.Body.GetILProcessor();
 
@@ -59,12 +59,12 @@ namespace CALNOREN.FloatingHead.Patcher
                 if (!File.Exists(dllPath))
                     return;
                 // The add-on is read again so that Start is resolved the same way Update was.
-                cameraPositionType = AssemblyDefinition.ReadAssembly(dllPath, new ReaderParameters { InMemory = true }).MainModule.Types.First(
+                pluginType = AssemblyDefinition.ReadAssembly(dllPath, new ReaderParameters { InMemory = true }).MainModule.Types.First(
                     t => t.Name == "FloatingHeadPlugin");
-                if (cameraPositionType == null)
+                if (pluginType == null)
                     return;
                 var call2 = ilp.Create(OpCodes.Call, mtd.Module.ImportReference(
-                        cameraPositionType.Methods.First(meth => meth.Name == "Start")));
+                        pluginType.Methods.First(meth => meth.Name == "Start")));
                 ilp.InsertBefore(anchor, ilp.Create(OpCodes.Ldarg_0));
                 ilp.InsertBefore(anchor, call2);
                 // Each call swaps the constant 113 for 49 in that type's Update; a type or method

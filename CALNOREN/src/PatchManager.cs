@@ -18,15 +18,15 @@ public class PatchManager
         if (!type.IsPublic) return;
         if (type.IsNested) return;
 
-        var assemblyNames = type.GetField("TargetAssemblyNames", BindingFlags.Static | BindingFlags.Public);
-        if (assemblyNames == null) return;
-        if (assemblyNames.FieldType != typeof(string[])) return;
+        var assemblyNamesField = type.GetField("TargetAssemblyNames", BindingFlags.Static | BindingFlags.Public);
+        if (assemblyNamesField == null) return;
+        if (assemblyNamesField.FieldType != typeof(string[])) return;
 
         // Only a public static Patch taking exactly one AssemblyDefinition qualifies.
         var patchMethod = type.GetMethod("Patch", BindingFlags.Static | BindingFlags.Public, null, new Type[] { typeof(AssemblyDefinition) }, null);
         if (patchMethod == null) return;
 
-        var assNames = assemblyNames.GetValue(null) as string[];
+        var assNames = assemblyNamesField.GetValue(null) as string[];
 
         List<MethodInfo> methodList;
         // Names are stored lowercased to match the lowercased lookup in Patch, so matching ignores
