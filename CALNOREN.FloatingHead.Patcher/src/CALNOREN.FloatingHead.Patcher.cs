@@ -85,10 +85,9 @@ namespace CALNOREN.FloatingHead.Patcher
             if (methodDefinition == null)
                 return;
             var anchor = methodDefinition.Body.Instructions.Where(i => 
-                i.OpCode == OpCodes.Ldc_I4_S && ((sbyte)i.Operand) == oldKey).ToList().FirstOrDefault();
+                i.OpCode == OpCodes.Ldc_I4_S && ((sbyte)i.Operand) == oldKey).FirstOrDefault();
             if (anchor == null)
                 return;
-            var ilp = methodDefinition.Body.GetILProcessor();
             anchor.Operand = newKey;
         }
     }

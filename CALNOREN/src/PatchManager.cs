@@ -107,7 +107,7 @@ public class PatchManager
                     // the same definition, so each sees the changes made by earlier ones.
                     target.Invoke(null, new object[] { asmDef });
                 }
-                catch (Exception error)
+                catch (Exception)
                 {
                 }
             }
@@ -123,7 +123,7 @@ public class PatchManager
 
 
         }
-        catch (Exception error)
+        catch (Exception)
         {
 
         }
@@ -134,8 +134,7 @@ public class PatchManager
         string assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         string assemblyPath = Path.Combine(assemblyFolder, new AssemblyName(args.Name).Name + ".dll");
         if (!File.Exists(assemblyPath)) return null;
-        Assembly assembly = Assembly.LoadFrom(assemblyPath);
-        return assembly;
+        return Assembly.LoadFrom(assemblyPath);
     }
 }
 }
